@@ -22,10 +22,12 @@ public class SA2FastDeath
     public static extern Boolean ReadProcessMemory(int hProcess, int lpBaseAddress, Byte[] lpBuffer, int dwSize, ref int lpNumberOfBytesRead);
     [DllImport("kernel32.dll", SetLastError = true)]
     public static extern bool WriteProcessMemory(int hProcess, int lpBaseAddress, byte[] lpBuffer, int dwSize, ref int lpNumberOfBytesWritten);
+    [DllImport("kernel32.dll")]
+    public static extern bool CloseHandle(IntPtr hObject);
 
     /// <summary>
     /// Attach state: gameID -1 means not attached, 0 means attached. Any failed read or write sets
-    /// it back to -1 and clears the handle, so the main loop reattaches.
+    /// it back to -1 and closes and clears the handle, so the main loop reattaches.
     /// </summary>
     public static IntPtr processHandle = IntPtr.Zero;
     public static Form theForm = null;
@@ -219,7 +221,7 @@ public class SA2FastDeath
 
     private static void attatchToGame()
     {
-        theForm.Text = "Searching";
+        setTitle("Searching");
         processHandle = IntPtr.Zero;
         gameID = -1;
         Process[] pList = null;
@@ -245,7 +247,7 @@ public class SA2FastDeath
                 // VM_OPERATION and VM_WRITE are both required for WriteProcessMemory, and VM_READ
                 // for reads.
                 processHandle = OpenProcess(PROCESS_VM_READ | PROCESS_VM_WRITE | PROCESS_VM_OPERATION, false, proc.Id);
-                theForm.Text = "Fast Death";
+                setTitle("Fast Death");
             }
             catch
             {
@@ -257,6 +259,19 @@ public class SA2FastDeath
         Thread.Sleep(500);
     }
 
+    // The window's thread owns it once it has a handle, so the title is set there.
+    private static void setTitle(string title)
+    {
+        if (theForm.InvokeRequired)
+        {
+            theForm.BeginInvoke((MethodInvoker)delegate { theForm.Text = title; });
+        }
+        else
+        {
+            theForm.Text = title;
+        }
+    }
+
     public static Byte readByte(int addressToRead)
     {
         int bytesRead = 0;
@@ -264,6 +279,7 @@ public class SA2FastDeath
         if (ReadProcessMemory((int)processHandle, addressToRead, buffer, 1, ref bytesRead) == false || bytesRead != 1)
         {
             gameID = -1;
+            CloseHandle(processHandle);
             processHandle = IntPtr.Zero;
             return 0;
         }
@@ -277,6 +293,7 @@ public class SA2FastDeath
         if (ReadProcessMemory((int)processHandle, addressToRead, buffer, 4, ref bytesRead) == false || bytesRead != 4)
         {
             gameID = -1;
+            CloseHandle(processHandle);
             IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
             return 0;
         }
@@ -296,6 +313,7 @@ public class SA2FastDeath
         if (WriteProcessMemory((int)processHandle, addressToWrite, buffer, 1, ref bytesWrote) == false || bytesWrote != 1)
         {
             gameID = -1;
+            CloseHandle(processHandle);
             IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
         }
     }
@@ -307,6 +325,7 @@ public class SA2FastDeath
         if (WriteProcessMemory((int)processHandle, addressToWrite, buffer, 2, ref bytesWrote) == false || bytesWrote != 2)
         {
             gameID = -1;
+            CloseHandle(processHandle);
             IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
         }
     }
@@ -320,6 +339,7 @@ public class SA2FastDeath
         if (WriteProcessMemory((int)processHandle, addressToWrite, buffer, 4, ref bytesWrote) == false || bytesWrote != 4)
         {
             gameID = -1;
+            CloseHandle(processHandle);
             IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
         }
     }

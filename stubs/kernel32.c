@@ -1,4 +1,4 @@
-/* Working replacement, for Linux, of the three kernel32 calls that SA2FastDeath imports.
+/* Working replacement, for Linux, of the four kernel32 calls that SA2FastDeath imports.
    The handle is the process id; memory moves with process_vm_readv and process_vm_writev. */
 #define _GNU_SOURCE
 #include <signal.h>
@@ -8,6 +8,12 @@
 void *OpenProcess(int dwDesiredAccess, int bInheritHandle, int dwProcessId)
 {
     return kill(dwProcessId, 0) == 0 ? (void *)(intptr_t)dwProcessId : 0;
+}
+
+/* A process id holds nothing open, so there is nothing to release. */
+int CloseHandle(void *hObject)
+{
+    return hObject != 0;
 }
 
 static int moveMemory(int hProcess, int lpBaseAddress, void *lpBuffer, int dwSize, int *lpCount, int write)
