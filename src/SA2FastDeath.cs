@@ -294,7 +294,7 @@ public class SA2FastDeath
         {
             gameID = -1;
             CloseHandle(processHandle);
-            IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
+            processHandle = IntPtr.Zero;
             return 0;
         }
         // Assembles the four bytes little-endian. For example, 78 56 34 12 gives 0x12345678.
@@ -314,7 +314,7 @@ public class SA2FastDeath
         {
             gameID = -1;
             CloseHandle(processHandle);
-            IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
+            processHandle = IntPtr.Zero;
         }
     }
 
@@ -326,7 +326,7 @@ public class SA2FastDeath
         {
             gameID = -1;
             CloseHandle(processHandle);
-            IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
+            processHandle = IntPtr.Zero;
         }
     }
 
@@ -340,7 +340,7 @@ public class SA2FastDeath
         {
             gameID = -1;
             CloseHandle(processHandle);
-            IntPtr processPtr = IntPtr.Zero; processHandle = processPtr;
+            processHandle = IntPtr.Zero;
         }
     }
 
