@@ -299,17 +299,17 @@ public class SA2FastDeath
         }
         // Assembles the four bytes little-endian. For example, 78 56 34 12 gives 0x12345678.
         int returnVal = 0;
-        returnVal += (Int32)buffer[0];
-        returnVal += ((Int32)buffer[1] << 8);
-        returnVal += ((Int32)buffer[2] << 16);
-        returnVal += ((Int32)buffer[3] << 24);
+        returnVal += buffer[0];
+        returnVal += buffer[1] << 8;
+        returnVal += buffer[2] << 16;
+        returnVal += buffer[3] << 24;
         return returnVal;
     }
 
     public static void writeByte(int addressToWrite, Byte data1)
     {
         int bytesWrote = 0;
-        Byte[] buffer = new Byte[1] { (Byte)data1 };
+        Byte[] buffer = new Byte[1] { data1 };
         if (WriteProcessMemory((int)processHandle, addressToWrite, buffer, 1, ref bytesWrote) == false || bytesWrote != 1)
         {
             gameID = -1;
@@ -321,7 +321,7 @@ public class SA2FastDeath
     public static void write2Bytes(int addressToWrite, Byte data1, Byte data2)
     {
         int bytesWrote = 0;
-        Byte[] buffer = new Byte[2] { (Byte)data1, (Byte)data2 };
+        Byte[] buffer = new Byte[2] { data1, data2 };
         if (WriteProcessMemory((int)processHandle, addressToWrite, buffer, 2, ref bytesWrote) == false || bytesWrote != 2)
         {
             gameID = -1;
