@@ -164,18 +164,18 @@ public class SA2FastDeath
         int buttonBit1 = val & 1;
         int buttonBit2 = val & 2;
 
-        // Only bit value 2 leads to a kill, and only while the byte read below equals 0x10. Bit
+        // Only bit value 2 leads to a kill, and only while the game state byte equals 0x10. Bit
         // value 1 alone does nothing.
         if (buttonBit1 != 0 || buttonBit2 != 0)
         {
-            Byte lvlID = readByte(26430432);
+            Byte gameState = readByte(26430432);
 
             if (gameID == -1)
             {
                 return;
             }
 
-            if (lvlID == 0x10)
+            if (gameState == 0x10)
             {
                 if (buttonBit2 != 0)
                 {
@@ -192,7 +192,7 @@ public class SA2FastDeath
 
     private static void killMe()
     {
-        // This level byte comes from a different address than the one checked in checkRestart.
+        // The level byte, at another address than the game state byte checked in checkRestart.
         int lvlID = readByte(26430320);
 
         if (lvlToDeathPoint.ContainsKey(lvlID))
@@ -203,7 +203,7 @@ public class SA2FastDeath
                 write2Bytes(24424488, 0, 0);
             }
 
-            Vec3 prevLvlPos = lvlToDeathPoint[lvlID];
+            Vec3 deathPoint = lvlToDeathPoint[lvlID];
 
             // The pointer chain is re-read for each axis. X, Y and Z are consecutive floats at
             // +0x14, +0x18 and +0x1c.
@@ -211,11 +211,11 @@ public class SA2FastDeath
             int yLoc = readAddress(readAddress(0x1DEA6E0) + 0x34) + 0x18;
             int zLoc = readAddress(readAddress(0x1DEA6E0) + 0x34) + 0x1c;
 
-            writeFloat(xLoc, prevLvlPos.x);
+            writeFloat(xLoc, deathPoint.x);
             // Lands 15 units below the table point. For example, level 4 gives y = -2305 - 15 =
             // -2320.
-            writeFloat(yLoc, prevLvlPos.y - 15);
-            writeFloat(zLoc, prevLvlPos.z);     
+            writeFloat(yLoc, deathPoint.y - 15);
+            writeFloat(zLoc, deathPoint.z);     
         }
     }
 
